@@ -91,22 +91,29 @@ public class CoreReaderTests
         Assert.Equal((30.0, 35.0, 0.2), (segments[2].A.X, segments[2].B.X, segments[2].B.Z));
     }
 
-    [Fact]
-    public void BgcodeReader_FindsDeflatedThumbnailBlock()
+    /// <summary>A .bgcode file with CRC32 checksums: a metadata block, then one thumbnail block.</summary>
+    internal static byte[] Bgcode(BgcodeReader.ThumbnailFormat format, byte[] image, bool deflate)
     {
-        byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 5, 6, 7];
-        var packed = new MemoryStream();
-        using (var z = new ZLibStream(packed, CompressionLevel.Optimal, leaveOpen: true)) z.Write(png);
+        var payload = new MemoryStream();
+        if (deflate) using (var z = new ZLibStream(payload, CompressionLevel.Optimal, leaveOpen: true)) z.Write(image);
+        else payload.Write(image);
         var file = new List<byte>();
         file.AddRange("GCDE"u8.ToArray());
         file.AddRange(Le32(1)); file.AddRange(Le16(1));                   // version, CRC32 checksums
         file.AddRange(Le16(0)); file.AddRange(Le16(0)); file.AddRange(Le32(3)); // file metadata block, uncompressed
         file.AddRange(Le16(0)); file.AddRange("a=b"u8.ToArray()); file.AddRange(Le32(0));
-        file.AddRange(Le16(5)); file.AddRange(Le16(1)); file.AddRange(Le32((uint)png.Length)); file.AddRange(Le32((uint)packed.Length));
-        file.AddRange(Le16(0)); file.AddRange(Le16(16)); file.AddRange(Le16(16));
-        file.AddRange(packed.ToArray()); file.AddRange(Le32(0));
+        file.AddRange(Le16(5)); file.AddRange(Le16(deflate ? (ushort)1 : (ushort)0)); file.AddRange(Le32((uint)image.Length));
+        if (deflate) file.AddRange(Le32((uint)payload.Length));
+        file.AddRange(Le16((ushort)format)); file.AddRange(Le16(16)); file.AddRange(Le16(16));
+        file.AddRange(payload.ToArray()); file.AddRange(Le32(0));
+        return file.ToArray();
+    }
 
-        var found = BgcodeReader.TryExtractThumbnail(file.ToArray());
+    [Fact]
+    public void BgcodeReader_FindsDeflatedThumbnailBlock()
+    {
+        byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 5, 6, 7];
+        var found = BgcodeReader.TryExtractThumbnail(Bgcode(BgcodeReader.ThumbnailFormat.Png, png, deflate: true));
         Assert.NotNull(found);
         Assert.Equal(png, found.Value.Bytes);
         Assert.Equal(BgcodeReader.ThumbnailFormat.Png, found.Value.Format);
