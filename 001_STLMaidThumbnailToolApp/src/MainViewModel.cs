@@ -3,8 +3,8 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Windows;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using STLMaidThumbnailTool.App.Controls;
 using STLMaidThumbnailTool.App.Services;
 using STLMaidThumbnailTool.MeshPreview;
 using WpfApplication = System.Windows.Application;
@@ -15,6 +15,89 @@ using WpfPoint = System.Windows.Point;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace STLMaidThumbnailTool.App;
+
+/// <summary>
+/// The window's state: the language, one row per supported extension and the diagnostics, all
+/// read from one DiagnosticResult. Labels are read through the indexer, so a language switch
+/// refreshes every one.
+/// </summary>
+public sealed class MainViewModel : INotifyPropertyChanged
+{
+    private readonly ThumbnailHandlerService _handlers = new();
+    private LanguageOption _selectedLanguage;
+    private IReadOnlyList<ThumbnailFormatItem> _formatItems = [];
+    private IReadOnlyList<DiagnosticItem> _diagnosticItems = [];
+
+    public MainViewModel()
+    {
+        Languages = [new LanguageOption("en", "English"), new LanguageOption("ja", "日本語")];
+        _selectedLanguage = Languages[0];
+        Localizer.Language = _selectedLanguage.Code;
+        RefreshCommand = new RelayCommand(Refresh);
+        ApplyCommand = new RelayCommand(Apply);
+        Refresh();
+    }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    public IReadOnlyList<LanguageOption> Languages { get; }
+    public RelayCommand RefreshCommand { get; }
+    public RelayCommand ApplyCommand { get; }
+    public string this[string key] => Localizer.Text(key);
+
+    public LanguageOption SelectedLanguage
+    {
+        get => _selectedLanguage;
+        set
+        {
+            if (value is null || value == _selectedLanguage)
+            {
+                return;
+            }
+
+            _selectedLanguage = value;
+            Localizer.Language = value.Code;
+            OnPropertyChanged(nameof(SelectedLanguage));
+            OnPropertyChanged("Item[]");
+            Refresh();
+        }
+    }
+
+    public IReadOnlyList<ThumbnailFormatItem> FormatItems
+    {
+        get => _formatItems;
+        private set { _formatItems = value; OnPropertyChanged(nameof(FormatItems)); }
+    }
+
+    public IReadOnlyList<DiagnosticItem> DiagnosticItems
+    {
+        get => _diagnosticItems;
+        private set { _diagnosticItems = value; OnPropertyChanged(nameof(DiagnosticItems)); }
+    }
+
+    private void Refresh()
+    {
+        var result = _handlers.Diagnose();
+        FormatItems = result.FormatItems;
+        DiagnosticItems = result.Items;
+    }
+
+    private void Apply()
+    {
+        try
+        {
+            var (registered, removed) = _handlers.Apply(FormatItems);
+            WpfMessageBox.Show(string.Format(Localizer.Text("ApplyDone"), registered, removed), Localizer.Text("WindowTitle"));
+        }
+        catch (Exception ex)
+        {
+            WpfMessageBox.Show(string.Format(Localizer.Text("ApplyFailed"), ex.Message), Localizer.Text("WindowTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        Refresh();
+    }
+
+    private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+}
 
 /// <summary>
 /// One row per file extension. Only IsSelected can change after construction; every other value is

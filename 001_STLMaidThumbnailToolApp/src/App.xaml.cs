@@ -1,0 +1,5 @@
+namespace STLMaidThumbnailTool.App;
+
+public partial class App : System.Windows.Application
+{
+}
