@@ -33,7 +33,7 @@ public class ThumbnailProducerTests
         var image = Produce(Tetrahedron);
         Assert.Equal((Size, Size, Size * Size * 4), (image.Width, image.Height, image.Bgra.Length));
         Assert.NotEqual(Placeholder, image.Bgra);
-        Assert.NotEqual(Pixel(image, 0, 0), Pixel(image, Size / 2, Size / 2));
+        Assert.True(Pixels(image).Count(p => p != Pixel(image, 0, 0)) > Size * Size / 10);
     }
 
     [Fact]
