@@ -15,6 +15,7 @@ internal sealed class ThumbnailHandlerService
     private const string ComHostFileName = "STLMaidThumbnailTool.ShellExtension.comhost.dll";
     private const int ShcneAssocChanged = 0x08000000;
     private static readonly string OurClsid = "{" + ThreeMfThumbnailProvider.ClassId + "}";
+    private static readonly string OurServerKey = $@"{ClassesKey}\CLSID\{OurClsid}\InprocServer32";
 
     /// <summary>The extensions that ThumbnailProducer handles.</summary>
     public static readonly IReadOnlyList<SupportedFormat> Formats =
@@ -29,9 +30,9 @@ internal sealed class ThumbnailHandlerService
 
     public DiagnosticResult Diagnose()
     {
-        var install = FindInstallation();
+        string? registered = ReadDefault(Registry.CurrentUser, OurServerKey);
+        var install = FindInstallation(registered);
         string comHost = Path.Combine(install.InstallDirectory, ComHostFileName);
-        string? registered = ReadDefault(Registry.CurrentUser, $@"{ClassesKey}\CLSID\{OurClsid}\InprocServer32");
         var items = new List<DiagnosticItem>
         {
             new(Localizer.Text("ExtensionInstalled"), File.Exists(comHost), $"{comHost} ({install.Source})"),
@@ -48,7 +49,7 @@ internal sealed class ThumbnailHandlerService
     {
         string comHost = Path.Combine(AppContext.BaseDirectory, ComHostFileName);
         if (!File.Exists(comHost)) throw new FileNotFoundException(comHost);
-        using (var server = Registry.CurrentUser.CreateSubKey($@"{ClassesKey}\CLSID\{OurClsid}\InprocServer32"))
+        using (var server = Registry.CurrentUser.CreateSubKey(OurServerKey))
         {
             server.SetValue("", comHost);
             server.SetValue("ThreadingModel", "Apartment");
@@ -56,7 +57,7 @@ internal sealed class ThumbnailHandlerService
         int registered = 0, removed = 0;
         foreach (var item in items)
         {
-            string handlerKey = $@"{ClassesKey}\{item.Extension}\ShellEx\{ThreeMfThumbnailProvider.ThumbnailProviderHandlerId}";
+            string handlerKey = HandlerKey(item.Extension);
             if (item.IsSelected)
             {
                 using var key = Registry.CurrentUser.CreateSubKey(handlerKey);
@@ -90,7 +91,7 @@ internal sealed class ThumbnailHandlerService
     /// <summary>The thumbnail handler of an extension, the current user's before the machine's.</summary>
     private static HandlerRegistration? ReadHandler(string extension)
     {
-        string target = $@"{ClassesKey}\{extension}\ShellEx\{ThreeMfThumbnailProvider.ThumbnailProviderHandlerId}";
+        string target = HandlerKey(extension);
         foreach (var (hive, scope) in new[] { (Registry.CurrentUser, "HKCU"), (Registry.LocalMachine, "HKLM") })
             if (ReadDefault(hive, target) is { Length: > 0 } clsid) return new HandlerRegistration(target, clsid, scope);
         return null;
@@ -105,14 +106,16 @@ internal sealed class ThumbnailHandlerService
     }
 
     /// <summary>Where the comhost is: the folder our COM registration names, else the app's own folder.</summary>
-    private static InstallationInfo FindInstallation()
+    private static InstallationInfo FindInstallation(string? registered)
     {
-        string? registered = ReadDefault(Registry.CurrentUser, $@"{ClassesKey}\CLSID\{OurClsid}\InprocServer32");
         string? folder = Path.GetDirectoryName(registered);
         return !string.IsNullOrEmpty(folder) && Directory.Exists(folder)
             ? new InstallationInfo(folder, Localizer.Text("SourceRegistration"))
             : new InstallationInfo(AppContext.BaseDirectory, Localizer.Text("SourceAppFolder"));
     }
+
+    private static string HandlerKey(string extension) =>
+        $@"{ClassesKey}\{extension}\ShellEx\{ThreeMfThumbnailProvider.ThumbnailProviderHandlerId}";
 
     private static string? ReadDefault(RegistryKey hive, string path)
     {
