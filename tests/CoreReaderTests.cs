@@ -128,6 +128,8 @@ public class CoreReaderTests
         Assert.Equal(new byte[] { 30, 20, 10, 128, 50, 100, 200, 128 }, bgra);
         Assert.False(QoiDecoder.TryDecode("qoif"u8.ToArray(), out _, out _, out var empty));
         Assert.Empty(empty);
+        Assert.False(QoiDecoder.TryDecode(qoi[..19], out _, out _, out var truncated));
+        Assert.Empty(truncated);
     }
 
     static byte[] Le16(ushort v) { var b = new byte[2]; BinaryPrimitives.WriteUInt16LittleEndian(b, v); return b; }

@@ -182,6 +182,9 @@ public static class GcodeReader
                     continue;
                 case "G0":
                 case "G1":
+                // An arc move is followed to its end point and drawn as the chord to it.
+                case "G2":
+                case "G3":
                     break;
                 default:
                     continue;

@@ -30,8 +30,6 @@ namespace STLMaidThumbnailTool.Core.IO
                 byte r = 0, g = 0, b = 0, a = 255;
                 int pos = 14, px = 0, total = w * h;
 
-                // Pixels the data never reaches stay all zero in the output, and the call still
-                // returns true.
                 while (px < total && pos < data.Length)
                 {
                     byte b1 = data[pos++];
@@ -51,6 +49,8 @@ namespace STLMaidThumbnailTool.Core.IO
                     seen[(r * 3 + g * 5 + b * 7 + a * 11) % 64] = (r, g, b, a);
                     WritePixel(outb, px++, r, g, b, a);
                 }
+                // Data that ends before every pixel is written is a truncated stream.
+                if (px < total) return false;
 
                 width = w;
                 height = h;
