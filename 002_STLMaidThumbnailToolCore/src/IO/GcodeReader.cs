@@ -20,7 +20,7 @@ namespace STLMaidThumbnailTool.Core.IO;
 ///   </item>
 ///   <item>
 ///     <b>Toolpath parser</b> — a preview when no embedded thumbnail is present:
-///     synthesises a wire-frame from extruding G0/G1 moves. Handles G90/G91 absolute vs. relative,
+///     synthesises a wire-frame from extruding G0/G1 moves (G2/G3 arcs as chords). Handles G90/G91 absolute vs. relative,
 ///     M82/M83 absolute vs. relative E axis and G92 (set position without movement).
 ///     Travel moves and retractions are skipped. Thins out segments beyond 400k so a
 ///     pathological file can't blow the render.
@@ -122,7 +122,7 @@ public static class GcodeReader
     }
 
     /// <summary>
-    /// Parses a G-code toolpath into a wire-frame: extruding G0/G1 moves → segments. Handles
+    /// Parses a G-code toolpath into a wire-frame: extruding G0/G1 moves and G2/G3 chords → segments. Handles
     /// G90/G91 absolute-vs-relative XYZ plus M82/M83 absolute-vs-relative E axis and
     /// G92 position reset; F tokens are ignored. Skips travel moves and retractions.
     /// Once <see cref="MaxSegments"/> is reached, drops every other segment.
