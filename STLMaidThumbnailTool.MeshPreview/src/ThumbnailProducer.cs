@@ -29,8 +29,8 @@ public static class ThumbnailProducer
             {
                 // Embedded thumbnail in the header if present, else the toolpath.
                 var thumb = GcodeReader.TryExtractThumbnail(data);
-                if (thumb is not null && TryDecodeImage(thumb, out int w, out int h, out var bgra2))
-                    return SoftwareRenderer.RenderImageFit(w, h, bgra2, settings);
+                if (thumb is not null && TryDecodeImage(thumb, out int w, out int h, out var bgra))
+                    return SoftwareRenderer.RenderImageFit(w, h, bgra, settings);
                 var lines = GcodeReader.ParseToolpath(data);
                 return lines.Segments.Count > 0
                     ? SoftwareRenderer.RenderLines(lines, settings)
@@ -49,7 +49,7 @@ public static class ThumbnailProducer
     {
         var found = BgcodeReader.TryExtractThumbnail(data);
         if (found is null) return null;
-        if (!TryDecodeImage(found.Value.Item1, out int w, out int h, out var bgra)) return null;
+        if (!TryDecodeImage(found.Value.Bytes, out int w, out int h, out var bgra)) return null;
         return SoftwareRenderer.RenderImageFit(w, h, bgra, settings);
     }
 
