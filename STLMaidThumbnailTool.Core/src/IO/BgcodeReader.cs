@@ -34,10 +34,10 @@ public static class BgcodeReader
             o += 4;                                   // version
             // If the array is shorter than 10 bytes this throws, and the catch below turns that
             // into null.
-            ushort _checksumType = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(o)); o += 2;
+            ushort checksumType = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(o)); o += 2;
             // Only checksum type 1 adds a 4-byte trailer after each payload, and this has to be
             // skipped to reach the next block.
-            bool hasCrc = _checksumType == 1;          // EBlockChecksumType::CRC32
+            bool hasCrc = checksumType == 1;           // EBlockChecksumType::CRC32
             byte[]? best = null; ThumbnailFormat bestFmt = ThumbnailFormat.Png; int bestArea = -1;
 
             // The loop stops at the first truncated block and keeps whatever best result has
