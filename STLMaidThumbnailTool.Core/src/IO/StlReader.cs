@@ -66,7 +66,7 @@ namespace STLMaidThumbnailTool.Core.IO
             ReadExact(stream, head);
             // A file under 5 bytes is never reached here, since anything under 84 bytes is already
             // treated as ASCII.
-            return System.Text.Encoding.ASCII.GetString(head) != "solid";
+            return Encoding.ASCII.GetString(head) != "solid";
         }
 
         /// <summary>
