@@ -1,17 +1,11 @@
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
-using System.IO;
 using System.Windows;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using STLMaidThumbnailTool.App.Services;
-using STLMaidThumbnailTool.MeshPreview;
-using WpfApplication = System.Windows.Application;
 using WpfBrush = System.Windows.Media.Brush;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfColor = System.Windows.Media.Color;
-using WpfPoint = System.Windows.Point;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace STLMaidThumbnailTool.App;
